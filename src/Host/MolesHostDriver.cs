@@ -1,0 +1,67 @@
+namespace MolesVS2012.Host.Host {
+  using System;
+  using Microsoft.ExtendedReflection.ComponentModel;
+  using System.Runtime.Remoting;
+  using Microsoft.ExtendedReflection.Logging;
+  using Microsoft.ExtendedReflection.Collections;
+  using Microsoft.ExtendedReflection.Monitoring;
+
+  [Serializable]
+  internal sealed class MolesHostDriver : ComponentBase, IService {
+    /// <summary>
+    /// Returns 0 on a normal finish; -1002 when no connection exists, -1004 when the run context is
+    /// not ready in time, -1006 when the remoting link fails, -1001 for any other error.
+    /// </summary>
+    public int Execute() {
+      using(_ProtectingThreadContext.Acquire()) {
+      try {
+          var serverManager = this.GetService<MolesHostRemotingManager>();
+          if (!serverManager.TrySetClientReady()) return -1002;
+
+          if (!this.GetService<MolesHostAdapter>().WaitTillRunContextReady()) return -1004;
+
+          // Requesting the services creates them so their logging is active before tests run.
+          this.GetService<RunResultSyncLogger>();
+          MolesHostConsoleLogger logger;
+          this.TryGetService<MolesHostConsoleLogger>(out logger);
+
+          AppDomain.CurrentDomain.UnhandledException += UnhandledException;
+
+          // Blocks until the runner reports it is finished; tests arrive through remoting calls
+          // meanwhile.
+          serverManager.WaitTillFinished();
+
+          return 0;
+        }
+        catch (RemotingException) {
+          return -1006; // connection to the client lost
+        }
+        catch (Exception) {
+          return -1001;
+        }
+        finally {
+        // The handler is removed on every exit path so it does not outlive this run.
+        AppDomain.CurrentDomain.UnhandledException -= UnhandledException;
+        }
+      }
+    }
+
+    /// <summary>
+    /// Any failure while logging is swallowed, since throwing from this handler cannot be handled.
+    /// </summary>
+    void UnhandledException(object sender, UnhandledExceptionEventArgs e) {
+      using (_ProtectingThreadContext.Acquire()) {
+        try {
+          IEventLog log = this.Log;
+          Exception ex = e.ExceptionObject as Exception;
+          if (ex != null)
+            log.LogErrorFromException(ex, "Missing Wiki Topic", "Host", "An unhandled exception {0} occured while executing the unit tests", ex.GetType());
+          else
+            log.LogError("Missing Wiki Topic", "Host", "An unhandled exception occured while executing the unit tests");
+        } catch {
+          // nothing we can do.
+        }
+      }
+    }
+  }
+}
