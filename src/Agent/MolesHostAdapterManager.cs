@@ -165,6 +165,16 @@ namespace MolesVS2012.Host.Agent
 			catch (RemotingException) { }
 		}
 
+		/// <summary>
+		/// Opens the server channel that the hosts connect to.
+		/// </summary>
+		public override void Initialize()
+		{
+			base.Initialize();
+			this._serverChannel = "MolesVS2012.Host." + Guid.NewGuid().ToString("N");
+			this._channel = Microsoft.ExtendedReflection.Remote.RemoteServer.RegisterServer(this.Site, this._serverChannel);
+		}
+
 		#region Uninitialize
 		public override void Dispose()
 		{

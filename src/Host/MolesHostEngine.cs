@@ -37,6 +37,19 @@ namespace MolesVS2012.Host.Host {
       resolver.AddSearchDirectoryRange(options.GetAssemblyResolutionDirectories());
     }
 
+    /// <summary>
+    /// Starts the host for the test assembly (args[0]); the driver's code is the exit code.
+    /// </summary>
+    public static int Main(string[] args) {
+      using (var engine = new MolesHostEngine()) {
+        var resolver = new AssemblyResolver();
+        foreach (var assembly in args)
+          resolver.AddSearchDirectoryRange(new[] { System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(assembly)) });
+        engine.AddAssemblyResolver(resolver);
+        return engine.Execute();
+      }
+    }
+
     public int Execute() {
       try {
         // Any failure reaching the driver is printed to the console and mapped to -1001, the same

@@ -48,6 +48,19 @@ namespace MolesVS2012.Host.Host {
         return RemoteServer.GetConnector(this.serverChannel).WaitUntilReady(this.clientID);
     }
 
+    /// <summary>
+    /// Reads the agent's server channel and this host's client ID, and registers this host's own
+    /// channel under the client ID; without both settings the host stays unconnected.
+    /// </summary>
+    public override void Initialize() {
+      base.Initialize();
+      this.serverChannel = MolesVS2012.Host.MolesVsHostEnvironmentSettings.ServerChannel.Value;
+      this.clientID = MolesVS2012.Host.MolesVsHostEnvironmentSettings.ClientID.Value;
+      if (this.serverChannel == null || this.clientID == null) return;
+      using (_ProtectingThreadContext.Acquire())
+        this._channel = RemoteServer.RegisterServer(this.Site, this.clientID);
+    }
+
     public override void Dispose() {
       base.Dispose();
       // The channel is cleared before unregistering so a second Dispose does nothing.
