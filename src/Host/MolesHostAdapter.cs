@@ -38,9 +38,12 @@ namespace MolesVS2012.Host.Host {
     private volatile ITestElement testElement;
     private volatile ITestContext testContext;
 
+    /// <summary>
+    /// The adapters created so far; failed creations, cached as null, are left out.
+    /// </summary>
     private ITestAdapter[] GetAdapters() {
       lock (adapters)
-        return adapters.Values.ToArray();
+        return adapters.Values.Where(adapter => adapter != null).ToArray();
     }
 
     /// <summary>

@@ -87,9 +87,11 @@ namespace MolesVS2012.Host.Tests
     {
       this.Run(Passes, adapter: "No.Such.Adapter, Nowhere");
       this.Run(Passes);
+      this.agent.PreTestRunFinished(this.context);
       this.agent.Cleanup();
 
-      Assert.Contains(this.Texts(), t => t.StartsWith("Host Error") && t.Contains("No.Such.Adapter"));
+      var logged = this.Texts().Where(t => t.StartsWith("Host ") || t.StartsWith("Agent "));
+      Assert.Contains("No.Such.Adapter", Assert.Single(logged));
       Assert.True(this.Outcomes().Single().Passed);
     }
 
