@@ -13,7 +13,8 @@ namespace MolesRun
   ///   --deploy DIR       deployment on, to DIR
   ///   --storage PATH     the test assembly of the tests that follow (default: this program)
   ///   --adapter TYPE     the adapter of the tests that follow (default: UnitTestAdapter)
-  ///   --send COMMAND     Abort, Pause, Resume or Stop to the agent; any other word, as a message
+  ///   --send COMMAND     Abort, Pause, Resume or Stop (which ends the run) to the agent; any other
+  ///                      word, as a message
   ///   --pause            waits for Enter
   ///   NAME               runs the test Namespace.Type.Method
   /// With no arguments it runs the sample tests.
@@ -31,7 +32,8 @@ namespace MolesRun
       string storage = typeof(Program).Assembly.Location;
       string adapter = typeof(UnitTestAdapter).AssemblyQualifiedName;
       string[] words = args.Length == 0 ? SampleTests.Names : args;
-      for (int i = 0; i < words.Length; i++)
+      bool running = true;
+      for (int i = 0; running && i < words.Length; i++)
       {
         switch (words[i])
         {
@@ -46,7 +48,7 @@ namespace MolesRun
             adapter = words[++i];
             break;
           case "--send":
-            Send(agent, words[++i]);
+            running = Send(agent, words[++i]);
             break;
           case "--pause":
             Console.WriteLine("press Enter to go on");
@@ -57,13 +59,17 @@ namespace MolesRun
             break;
         }
       }
-      agent.PreTestRunFinished(context);
-      agent.Cleanup();
+      if (running)
+      {
+        agent.PreTestRunFinished(context);
+        agent.Cleanup();
+      }
       agent.Dispose();
       return 0;
     }
 
-    private static void Send(ITestAdapter agent, string command)
+    /// <summary>Sends a command; after Stop the run is over.</summary>
+    private static bool Send(ITestAdapter agent, string command)
     {
       switch (command)
       {
@@ -78,11 +84,12 @@ namespace MolesRun
           break;
         case "Stop":
           agent.StopTestRun();
-          break;
+          return false;
         default:
           agent.ReceiveMessage(command);
           break;
       }
+      return true;
     }
   }
 

@@ -126,6 +126,8 @@ namespace MolesVS2012.Host.Host {
         // StackSize is in megabytes; a value of 8 gives 8 * 1024 * 1024 = 8388608 bytes.
         this.worker = new Thread(this.AsyncRunTests, MolesVsHostEnvironmentSettings.StackSize.Value * 1024 * 1024);
         this.worker.SetApartmentState(this.ApartmentState);
+        // A background worker lets the host exit once its driver returns, even with the link lost.
+        this.worker.IsBackground = true;
         this.worker.Start();
       }
       return this.worker != null && this.worker.IsAlive;
