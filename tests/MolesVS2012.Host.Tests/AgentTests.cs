@@ -4,6 +4,8 @@ namespace MolesVS2012.Host.Tests
   using System.Diagnostics;
   using System.IO;
   using System.Linq;
+  using System.Text.RegularExpressions;
+  using System.Threading;
   using Microsoft.VisualStudio.TestTools.Common;
   using Microsoft.VisualStudio.TestTools.TestAdapter;
   using MolesRun;
@@ -132,6 +134,28 @@ namespace MolesVS2012.Host.Tests
       var outcomes = this.Outcomes();
       Assert.True(outcomes[1].Passed);
       Assert.NotEqual(outcomes[0].ProcessId, outcomes[1].ProcessId);
+    }
+
+    [Fact]
+    public void HostWhoseRunnerDiedExits()
+    {
+      var start = new ProcessStartInfo(Storage, Passes + " --pause");
+      start.UseShellExecute = false;
+      start.RedirectStandardInput = start.RedirectStandardOutput = true;
+      int host;
+      using (Process runner = Process.Start(start))
+      {
+        string line;
+        while (!(line = runner.StandardOutput.ReadLine()).StartsWith("Passed"))
+        {
+        }
+        host = int.Parse(Regex.Match(line, @"host process (\d+)").Groups[1].Value);
+        runner.Kill();
+        runner.WaitForExit();
+      }
+      for (int i = 0; i < 100 && IsRunning(host); i++)
+        Thread.Sleep(100);
+      Assert.False(IsRunning(host));
     }
 
     [Fact]
