@@ -175,9 +175,10 @@ namespace MolesVS2012.Host.Tests
     }
 
     [Fact]
-    public void HostIsStartedThroughTheDriverSetting()
+    public void HostIsStartedThroughTheDriverSettingAndAsksForTheDebugger()
     {
       string name = MolesVsHostEnvironmentSettings.Driver.Name;
+      this.context.Configuration.IsExecutedUnderDebugger = true;
       try
       {
         Environment.SetEnvironmentVariable(name, "mono");
@@ -191,7 +192,9 @@ namespace MolesVS2012.Host.Tests
         this.agent.Cleanup();
       }
 
-      Assert.True(this.Outcomes().Single().Passed);
+      var outcome = this.Outcomes().Single();
+      Assert.True(outcome.Passed);
+      Assert.Contains(this.Texts(), t => t.StartsWith("debugger requested for process " + outcome.ProcessId));
       Assert.Contains(this.Texts(), t => t.Contains("failed to start Moles test host"));
     }
 
