@@ -54,8 +54,8 @@ namespace MolesVS2012.Host.Host {
     /// </summary>
     public override void Initialize() {
       base.Initialize();
-      this.serverChannel = MolesVS2012.Host.MolesVsHostEnvironmentSettings.ServerChannel.Value;
-      this.clientID = MolesVS2012.Host.MolesVsHostEnvironmentSettings.ClientID.Value;
+      this.serverChannel = MolesVsHostEnvironmentSettings.ServerChannel.Value;
+      this.clientID = MolesVsHostEnvironmentSettings.ClientID.Value;
       if (this.serverChannel == null || this.clientID == null) return;
       using (_ProtectingThreadContext.Acquire())
         this._channel = RemoteServer.RegisterServer(this.Site, this.clientID);
