@@ -54,10 +54,10 @@ namespace Microsoft.ExtendedReflection.Utilities.Safe.Diagnostics
 
   public static class SafeDebugger
   {
-    /// <summary>Breaks into the debugger when the condition holds, launching one if none is attached.</summary>
+    /// <summary>Breaks into the attached debugger when the condition holds (Mono cannot launch one).</summary>
     public static void BreakIf(bool condition)
     {
-      if (condition && (Debugger.IsAttached || Debugger.Launch()))
+      if (condition && Debugger.IsAttached)
         Debugger.Break();
     }
   }
