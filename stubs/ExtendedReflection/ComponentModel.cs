@@ -23,7 +23,6 @@ namespace Microsoft.ExtendedReflection.ComponentModel
 
   public interface ISite : IServiceProvider
   {
-    IContainer Container { get; }
   }
 
   public interface IContainer : IDisposable
@@ -49,8 +48,6 @@ namespace Microsoft.ExtendedReflection.ComponentModel
     public Container(params TypeEx[] componentTypes)
     {
     }
-
-    IContainer ISite.Container { get { return this; } }
 
     public void Add(string name, IComponent component)
     {
