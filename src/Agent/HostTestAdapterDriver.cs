@@ -462,6 +462,9 @@ namespace MolesVS2012.Host.Agent
           sourceDirectories.ToArray(),
           out instrumentationNameOfSUT);
 
+      // Bitness is read before the result is validated, so the bitness checks there see this
+      // assembly's own; a result that could not read the assembly has none.
+      this._bitness = instrumentationNameOfSUT != null ? instrumentationNameOfSUT.Bitness : Bitness.DontCare;
       if (!this.TryValidateInstrumentationResult())
       {
         return false;
@@ -469,9 +472,6 @@ namespace MolesVS2012.Host.Agent
 
       instrumentationNameOfSUT.Dump(this.Host.Log);
 
-      // Bitness is read here, so TryValidateInstrumentationResult below still sees the value left
-      // by the previous call, or DontCare on the first.
-      this._bitness = instrumentationNameOfSUT.Bitness;
       this._diagnostic = instrumentationNameOfSUT.Diagnostic;
 
       if (!instrumentationNameOfSUT.TryGetSilverlightVersion(out this._silverlightVersion))
