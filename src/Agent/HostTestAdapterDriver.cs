@@ -790,6 +790,7 @@ namespace MolesVS2012.Host.Agent
             else
             {
               this._exitCode = process.ExitCode;
+              process.Dispose();
             }
           }
         }
