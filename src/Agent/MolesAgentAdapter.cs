@@ -238,21 +238,24 @@ namespace MolesVS2012.Host.Agent
 			state = State.Closing;
 			var had = hostAdapterManager;
 			if (had != null)
-			{
 				had.CloseHostAdapters();
+			// a Run on another thread ends once its host is closed; the manager and the engine's log
+			// that it uses are cleared after it
+			lock (this.runnerLock)
+			{
 				hostAdapterManager = null;
-			}
-			var eng = engine;
-			if (eng != null)
-			{
-				engine = null;
-				eng.Dispose();
-			}
-			var c = container;
-			if (c != null)
-			{
-				container = null;
-				c.Dispose();
+				var eng = engine;
+				if (eng != null)
+				{
+					engine = null;
+					eng.Dispose();
+				}
+				var c = container;
+				if (c != null)
+				{
+					container = null;
+					c.Dispose();
+				}
 			}
 			state = State.Closed;
 		}
