@@ -76,14 +76,15 @@ namespace MolesVS2012.Host.Host {
         // We wrap the run context as _ProtectingThreadContext can not cross the remoting boundaries
         base.Initialize(SafeRunContext.CreateSafeRunContext(runContext));
         this.CheckAttachDebugger();
-        // Releases WaitTillRunContextReady, which the driver blocks on before serving tests.
-        this.runContextReady.Set();
         this.workReady = new AutoResetEvent(false);
         // workDone starts signalled; WaitWorkerReady resets both events whenever a new worker is
         // started.
         this.workDone = new AutoResetEvent(true);
 
         this.worker = null;
+        // Releases WaitTillRunContextReady, which the driver blocks on before serving tests, once
+        // the work events exist.
+        this.runContextReady.Set();
       }
     }
 
