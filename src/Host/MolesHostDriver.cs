@@ -10,7 +10,8 @@ namespace MolesVS2012.Host.Host {
   internal sealed class MolesHostDriver : ComponentBase, IService {
     /// <summary>
     /// Returns 0 on a normal finish; -1002 when no connection exists, -1004 when the run context is
-    /// not ready in time, -1006 when the remoting link fails, -1001 for any other error.
+    /// not ready in time, -1006 when the remoting link fails; any other error is thrown on to the
+    /// engine, which prints it and returns -1001.
     /// </summary>
     public int Execute() {
       using(_ProtectingThreadContext.Acquire()) {
@@ -37,7 +38,7 @@ namespace MolesVS2012.Host.Host {
           return -1006; // connection to the client lost
         }
         catch (Exception) {
-          return -1001;
+          throw; // the engine prints it and returns -1001
         }
         finally {
         // The handler is removed on every exit path so it does not outlive this run.

@@ -52,8 +52,8 @@ namespace MolesVS2012.Host.Host {
 
     public int Execute() {
       try {
-        // Any failure reaching the driver is printed to the console and mapped to -1001, the same
-        // code the driver uses for general errors.
+        // Any failure reaching the driver, or thrown on by it, is printed to the console and mapped
+        // to -1001 (UnexpectedError).
         return this.GetService<MolesHostDriver>().Execute();
       }
       catch (Exception e) {
