@@ -17,9 +17,9 @@ namespace MolesVS2012.Host.Host {
       using(_ProtectingThreadContext.Acquire()) {
       try {
           var serverManager = this.GetService<MolesHostRemotingManager>();
-          if (!serverManager.TrySetClientReady()) return -1002;
+          if (!serverManager.TrySetClientReady()) return MolesVsHostExitCodes.NoConnection;
 
-          if (!this.GetService<MolesHostAdapter>().WaitTillRunContextReady()) return -1004;
+          if (!this.GetService<MolesHostAdapter>().WaitTillRunContextReady()) return MolesVsHostExitCodes.RunContextTimeOut;
 
           // Requesting the services creates them so their logging is active before tests run.
           this.GetService<RunResultSyncLogger>();
@@ -35,7 +35,7 @@ namespace MolesVS2012.Host.Host {
           return 0;
         }
         catch (RemotingException) {
-          return -1006; // connection to the client lost
+          return MolesVsHostExitCodes.ConnectionLost; // connection to the client lost
         }
         catch (Exception) {
           throw; // the engine prints it and returns -1001

@@ -58,7 +58,7 @@ namespace MolesVS2012.Host.Host {
       }
       catch (Exception e) {
         Console.WriteLine(e.ToString());
-        return -1001;
+        return MolesVsHostExitCodes.UnexpectedError;
       }
     }
 
