@@ -267,7 +267,7 @@ namespace MolesVS2012.Host.Agent
               {
                 using (var dumpWriter = log.CreateDumpWriter("Agent", "host environment variables"))
                 {
-                  foreach (DictionaryEntry pair in this._processStartInfo.EnvironmentVariables.Cast<DictionaryEntry>())
+                  foreach (DictionaryEntry pair in this._processStartInfo.EnvironmentVariables)
                   {
                     dumpWriter.WriteLine("{0}={1}", pair.Key, pair.Value);
                   }
@@ -298,7 +298,7 @@ namespace MolesVS2012.Host.Agent
               // Gives a host that fails to load the test assembly time to exit, so the HasExited
               // check below catches it instead of waiting on a client that never registers its
               // endpoints.
-              Thread.Sleep((int)TimeSpan.FromMilliseconds(1000).TotalMilliseconds);
+              Thread.Sleep(1000);
 
               if (this._process.HasExited || !RemoteServer.WaitTillClientReady(clientID))
               {
@@ -510,8 +510,7 @@ namespace MolesVS2012.Host.Agent
       this._processStartInfo.EnvironmentVariables[MolesVsHostEnvironmentSettings.ServerChannel.Name] =
         serviceManager.ServerChannel;
       // Reading the property creates the remoting manager if KillProcess cleared it, so ClientID
-      // below belongs to a live manager.
-      var f = this.RemotingManager; // Forces creation of the remoting manager.
+      // belongs to a live manager.
       clientID = this.RemotingManager.ClientID;
       this._processStartInfo.EnvironmentVariables[MolesVsHostEnvironmentSettings.ClientID.Name] = clientID;
 
