@@ -54,8 +54,7 @@ namespace MolesVS2012.Host.Host {
       lock (adapters) {
         if (!adapters.TryGetValue(adapterName, out adapter)) {
           try {
-            object o = Activator.CreateInstance(Type.GetType(adapterName, true));
-            adapter = (ITestAdapter)o;
+            adapter = (ITestAdapter)Activator.CreateInstance(Type.GetType(adapterName, true));
             this.adapters[adapterName] = adapter;
             // The adapter is stored before Initialize runs, so a throwing Initialize is replaced
             // by the null entry in the catch.
@@ -101,10 +100,8 @@ namespace MolesVS2012.Host.Host {
     }
 
     public bool WaitTillRunContextReady() {
-      bool r;
       using (_ProtectingThreadContext.Acquire())
-        r = this.runContextReady.WaitOne(this.timeOut, false);
-      return r;
+        return this.runContextReady.WaitOne(this.timeOut, false);
     }
 
     public override void PreTestRunFinished(IRunContext runContext) {
@@ -183,10 +180,7 @@ namespace MolesVS2012.Host.Host {
     /// </summary>
     public override void Run(ITestElement testElement, ITestContext testContext) {
       // we synchronize the entrance to the thread with this runnerLock
-      bool lockTaken = false;
-      object o = this.runnerLock;
-      try {
-        Monitor.Enter(o, ref lockTaken);
+      lock (this.runnerLock) {
         if (!this.WaitWorkerReady()) {
           Log.LogError("Missing Wiki Topic", "Host", "failed to start worker thread");
         } else {
@@ -200,9 +194,6 @@ namespace MolesVS2012.Host.Host {
             this.workDone.WaitOne();
           }
         }
-      } finally {
-        if (lockTaken)
-          Monitor.Exit(o);
       }
     }
 
