@@ -16,15 +16,16 @@ namespace MolesVS2012.Host.Host {
     public int Execute() {
       using(_ProtectingThreadContext.Acquire()) {
       try {
+          // Requesting the services creates them so their logging is active before tests run;
+          // the agent sends the first test as soon as the client is ready.
+          this.GetService<RunResultSyncLogger>();
+          MolesHostConsoleLogger logger;
+          this.TryGetService<MolesHostConsoleLogger>(out logger);
+
           var serverManager = this.GetService<MolesHostRemotingManager>();
           if (!serverManager.TrySetClientReady()) return MolesVsHostExitCodes.NoConnection;
 
           if (!this.GetService<MolesHostAdapter>().WaitTillRunContextReady()) return MolesVsHostExitCodes.RunContextTimeOut;
-
-          // Requesting the services creates them so their logging is active before tests run.
-          this.GetService<RunResultSyncLogger>();
-          MolesHostConsoleLogger logger;
-          this.TryGetService<MolesHostConsoleLogger>(out logger);
 
           AppDomain.CurrentDomain.UnhandledException += UnhandledException;
 
