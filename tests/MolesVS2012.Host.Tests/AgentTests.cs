@@ -44,11 +44,12 @@ namespace MolesVS2012.Host.Tests
       return this.context.Results.OfType<TestRunTextResultMessage>().Select(m => m.Text).ToArray();
     }
 
+    /// <summary>A host that was just killed takes a moment to go, so this waits up to 5 s for it.</summary>
     private static bool IsRunning(int processId)
     {
       try
       {
-        return !Process.GetProcessById(processId).HasExited;
+        return !Process.GetProcessById(processId).WaitForExit(5000);
       }
       catch (ArgumentException)
       {
